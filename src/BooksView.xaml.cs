@@ -345,6 +345,8 @@ namespace TaldaVia.Manager.View
                     Books.Remove(st);
                 }
             }
+
+            this.BooksCount.Text = this.Books.Count.ToString();
         }
 
         public void Initialize()
@@ -378,7 +380,6 @@ namespace TaldaVia.Manager.View
                 worker.RunWorkerCompleted += (s, args) =>
                 {
                     this.BooksBox.SelectedItem = this.Books.FirstOrDefault();
-                    // The count is set once here and is not refreshed by later adds or deletes.
                     this.BooksCount.Text = this.Books.Count.ToString();
                     // Change tracking starts only after the initial copy, so books present at load
                     // time are not added twice.

@@ -1,0 +1,8 @@
+namespace TaldaVia.Manager
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}

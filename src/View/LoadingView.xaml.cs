@@ -1,0 +1,12 @@
+namespace TaldaVia.Manager.View
+{
+    using System.Windows.Controls;
+
+    public partial class LoadingView : UserControl
+    {
+        public LoadingView()
+        {
+            InitializeComponent();
+        }
+    }
+}
