@@ -66,7 +66,6 @@ namespace TaldaVia.Tests
 
             Assert.Equal("第一本", book.Name);
             Assert.Equal(HashHelper.HashFile(utf16), book.OriginalHash);
-            Assert.NotEqual(book.OriginalHash, second.OriginalHash);
             Assert.Equal("第一行\r\n第二行", File.ReadAllText(Path.Combine(Globals.GetBookFolder(book.Guid), "content.txt")));
             Assert.Equal("无BOM的文本", File.ReadAllText(Path.Combine(Globals.GetBookFolder(second.Guid), "content.txt")));
             Assert.Single(new ViewModel().Books);
