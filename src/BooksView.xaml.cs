@@ -215,6 +215,7 @@ namespace TaldaVia.Manager.View
                 exports.Add(book as Book);
             }
             int exportCount = 0;
+            var failures = new List<string>();
             var autoEvent = new AutoResetEvent(false);
             {
                 var worker = new BackgroundWorker()
@@ -230,24 +231,25 @@ namespace TaldaVia.Manager.View
                         // in the bar formula.
                         worker2.ReportProgress(++exportCount, book.Name);
 
-                        // Any failure for one book is swallowed so the remaining books are still
-                        // exported.
+                        // A book that fails is remembered for the completion message, and the
+                        // remaining books are still exported.
                         try
                         {
                             var destination = Path.Combine(path, string.Format("{0}.spore.jpg", FileHelper.FilterInvalidCharFromFileName(book.Name)));
                             using (Stream stream = Application.GetResourceStream(new Uri("/TaldaVia.Manager;component/Images/belvovio.spore.jpg", UriKind.Relative)).Stream)
+                            using (var bitmap = new Bitmap(stream))
                             {
-                                var bitmap = new Bitmap(stream);
                                 // The title is drawn at 16 pt inside a 150 x 160 box starting at
                                 // (54, 10) on the template picture.
-                                var font = new System.Drawing.Font("微软雅黑", 16, System.Drawing.FontStyle.Regular, GraphicsUnit.Point);
+                                using (var font = new System.Drawing.Font("微软雅黑", 16, System.Drawing.FontStyle.Regular, GraphicsUnit.Point))
+                                using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(255, 75, 60, 48)))
                                 using (Graphics g = Graphics.FromImage(bitmap))
                                 {
                                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
                                     g.DrawString(book.Name
                                         , font
-                                        , new SolidBrush(System.Drawing.Color.FromArgb(255, 75, 60, 48))
+                                        , brush
                                         , new RectangleF(54, 10, 150, 160));
                                 }
                                 // An earlier export with the same file name is removed before the
@@ -291,6 +293,7 @@ namespace TaldaVia.Manager.View
                         }
                         catch
                         {
+                            failures.Add(book.Name);
                         }
                     }
                 };
@@ -304,6 +307,11 @@ namespace TaldaVia.Manager.View
                 {
                     window.MessageBoxContainer.Visibility = System.Windows.Visibility.Hidden;
                     window.MessageBoxContainer.Children.Clear();
+                    if (failures.Count > 0)
+                    {
+                        MessageBox.Show(string.Format("以下图书导出失败：{0}\r\n其余图书已导出到 {1}", string.Join("、", failures), path), "书中圣", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        return;
+                    }
                     MessageBox.Show(string.Format("所选择的图书已导出到 {0}\r\n现在可以通过Zune同步到手机上，然后通过手机上的本地导入功能将图书添加到书库。", path), "书中圣", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 };
                 worker.RunWorkerAsync();
