@@ -340,17 +340,17 @@ namespace TaldaVia.Manager.View
         {
             if (e.NewItems != null)
             {
-                foreach (Book st in e.NewItems)
+                foreach (Book book in e.NewItems)
                 {
-                    Books.Add(st);
+                    Books.Add(book);
                 }
             }
 
             if (e.OldItems != null)
             {
-                foreach (Book st in e.OldItems)
+                foreach (Book book in e.OldItems)
                 {
-                    Books.Remove(st);
+                    Books.Remove(book);
                 }
             }
 
