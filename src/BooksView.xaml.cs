@@ -216,7 +216,6 @@ namespace TaldaVia.Manager.View
             }
             int exportCount = 0;
             var failures = new List<string>();
-            var autoEvent = new AutoResetEvent(false);
             {
                 var worker = new BackgroundWorker()
                 {
@@ -261,9 +260,8 @@ namespace TaldaVia.Manager.View
                                 // Single throws unless exactly one JPEG encoder is installed; the
                                 // catch below then skips this book.
                                 var codec = ImageCodecInfo.GetImageEncoders().Single(o => o.MimeType == "image/jpeg");
-                                var parameter = Encoder.Quality;
                                 var encoderParameters = new EncoderParameters(1);
-                                encoderParameters.Param[0] = new EncoderParameter(parameter, 100L);
+                                encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, 100L);
                                 bitmap.Save(destination, codec, encoderParameters);
                             }
                             if (File.Exists(destination))
